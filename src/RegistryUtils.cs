@@ -1,0 +1,33 @@
+using Microsoft.Win32;
+
+namespace Licensing 
+{
+  public class RegistryUtils
+  {
+    private string AppName { get; set; }
+    private static readonly string compPath = "Software/lanvaria/";
+    public RegistryUtils()
+    {
+    }
+
+    public RegistryUtils(string path) 
+    {
+      this.AppName = path;
+    }
+
+    public virtual string GetHKCUValue(string key)
+    {
+      RegistryKey regkey = Microsoft.Win32.Registry.CurrentUser;
+      object valobj = regkey.GetValue(compPath + AppName + key);
+      if (valobj is string)
+        return (string)valobj;
+      return null;
+    }
+
+    public virtual void SetHKCUValue(string key, string value)
+    {
+      RegistryKey regkey = Microsoft.Win32.Registry.CurrentUser;
+      regkey.SetValue(compPath + AppName + key, value);
+    }
+  }
+}
