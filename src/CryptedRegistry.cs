@@ -9,7 +9,7 @@ namespace Licensing
   class CryptedRegistry : RegistryUtils
   {
     private string password;
-    private static byte[] _salt = Encoding.ASCII.GetBytes("<SALT>");
+    private static byte[] _salt = Encoding.ASCII.GetBytes("LicensingSalt");
     public CryptedRegistry(string password) : base() 
     {
       this.password = password;
