@@ -25,9 +25,9 @@ namespace Licensing
     static readonly AsymmetricKeyParameter pv = PrivateKeyFactory.CreateKey(Hex.Decode(
       "30819a020100305006062b0e070201013046024100b0bbb4d2d5b3472fd8ff052ab900c716f4c93f3b38d5be8b7a59149a44335736a14e19045f732107155e5f0851dc456e49a7be8fd7e9f2daf7381f8b8cfaaaff020102044302410083d75e2f5e0d4f8d05ec6c2abe4e902186ea010e43217171c875d99d667fcf7ee903a4d38a7dac68b8f316b9829cd523827d1f9b3296509f0253285631be0e64"));
 
-    public LicenseValidator(string appName, string privateKey)
+    public LicenseValidator(string appName, string password)
     {
-      creg = new CryptedRegistry(appName, privateKey);
+      creg = new CryptedRegistry(appName, password);
     }
 
     public bool FirstStart()

@@ -10,9 +10,9 @@ namespace Licensing
     {
     }
 
-    public RegistryUtils(string path) 
+    public RegistryUtils(string appName) 
     {
-      this.AppName = path;
+      this.AppName = appName;
     }
 
     public virtual string GetHKCUValue(string key)
