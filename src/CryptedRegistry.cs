@@ -23,15 +23,12 @@ namespace Licensing
 
     public override string GetHKCUValue(string key)
     {
-      String s = base.GetHKCUValue(key);
-      string val = decrypt(s);
-      return val;
+      return decrypt(base.GetHKCUValue(key));
     }
 
     public override void SetHKCUValue(string key, string value)
     {
-      var encValue = encrypt(value);
-      base.SetHKCUValue(key, encValue);
+      base.SetHKCUValue(key, encrypt(value));
     }
 
 
