@@ -131,7 +131,7 @@ namespace Licensing
     {
       ElGamalParametersGenerator elGamalParametersGenerator = new ElGamalParametersGenerator();
       elGamalParametersGenerator.Init(64, 10, new SecureRandom());
-      Org.BouncyCastle.Crypto.Parameters.ElGamalParameters egp = elGamalParametersGenerator.GenerateParameters();
+      ElGamalParameters egp = elGamalParametersGenerator.GenerateParameters();
 
       if (egp.L != 0)
       {
@@ -152,7 +152,7 @@ namespace Licensing
 
       ElGamalEngine engine = new ElGamalEngine();
 
-      engine.Init(true, new Org.BouncyCastle.Crypto.Parameters.ParametersWithRandom(pub, new SecureRandom()));
+      engine.Init(true, new ParametersWithRandom(pub, new SecureRandom()));
 
       byte[] out1 = Encoding.UTF8.GetBytes("123456");     
       byte[] out2 = out1;

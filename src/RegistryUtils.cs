@@ -17,7 +17,7 @@ namespace Licensing
 
     public virtual string GetHKCUValue(string key)
     {
-      RegistryKey regkey = Microsoft.Win32.Registry.CurrentUser;
+      RegistryKey regkey = Registry.CurrentUser;
       object valobj = regkey.GetValue(compPath + AppName + key);
       if (valobj is string)
         return (string)valobj;
@@ -26,7 +26,7 @@ namespace Licensing
 
     public virtual void SetHKCUValue(string key, string value)
     {
-      RegistryKey regkey = Microsoft.Win32.Registry.CurrentUser;
+      RegistryKey regkey = Registry.CurrentUser;
       regkey.SetValue(compPath + AppName + key, value);
     }
   }
