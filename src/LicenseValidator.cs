@@ -155,13 +155,12 @@ namespace Licensing
       engine.Init(true, new ParametersWithRandom(pub, new SecureRandom()));
 
       byte[] out1 = Encoding.UTF8.GetBytes("123456");     
-      byte[] out2 = out1;
 
-      byte[] res = engine.ProcessBlock(out2, 0, out2.Length);
+      byte[] res = engine.ProcessBlock(out1, 0, out1.Length);
 
       engine.Init(false, priv);
 
-      out2 = engine.ProcessBlock(res, 0, res.Length);
+      byte[] out2 = engine.ProcessBlock(res, 0, res.Length);
 
       var privInfo = PrivateKeyInfoFactory.CreatePrivateKeyInfo(priv);
 
